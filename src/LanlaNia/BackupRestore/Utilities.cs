@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.Reflection;
+
+namespace LanlaNia.BackupRestore
+{
+    public static class Utilities
+    {
+        public static string GetBanner(Type type)
+        {
+            var attributes = type.GetTypeInfo().Assembly;
+            return attributes.GetCustomAttribute<AssemblyTitleAttribute>().Title + " v" +
+                   attributes.GetName().Version.ToString(3) + " | " +
+                   attributes.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
+        }
+
+        private readonly static char[] _invalidFileNameChars = Path.GetInvalidFileNameChars();
+
+        /// <summary>
+        /// Best effort: null entries and missing files are skipped, and a failed delete does not
+        /// stop the rest. The collection itself must not be null.
+        /// </summary>
+        public static void DeleteFiles([NotNull] IEnumerable<string> files)
+        {
+            foreach (var path in files)
+            {
+                try
+                {
+                    if (path != null && File.Exists(path))
+                    {
+                        File.Delete(path);
+                    }
+                }
+                catch (Exception)
+                {
+                    // ignored
+                }
+            }
+        }
+
+        public static void DeleteFiles(params string[] files)
+        {
+            DeleteFiles((IEnumerable<string>) files);
+        }
+
+        /// <summary>
+        /// tempPath must exist. The old file is moved aside to an empty GUID-named .csv in the same
+        /// folder, and that copy is then deleted. On IOException the old content is moved back and
+        /// the error is rethrown.
+        /// </summary>
+        public static void ReplaceDataFile(string tempPath, string dataPath)
+        {
+            if (File.Exists(dataPath))
+            {
+                var dir = Path.GetDirectoryName(dataPath);
+                var trash = Guid.NewGuid();
+                var trashPath = Path.Combine(dir, trash.ToString("N") + ".csv");
+                try
+                {
+                    using (File.OpenWrite(trashPath))
+                    {
+                        // Reserve backup before actual replacement
+                    }
+                    File.Replace(tempPath, dataPath, trashPath);
+                    DeleteFiles(trashPath, tempPath);
+                }
+                catch (IOException)
+                {
+                    // Restore original state
+                    File.Replace(trashPath, dataPath, null);
+                    throw;
+                }
+            }
+            else
+            {
+                File.Move(tempPath, dataPath);
+            }
+        }
+
+        /// <summary>
+        /// Length is kept because each invalid character becomes '_', so a/b gives a_b.
+        /// </summary>
+        public static string ReplaceInvalidFileNameChars(string value)
+        {
+            var chars = value.ToCharArray();
+            for (var i = 0; i < chars.Length; i++)
+            {
+                if (Array.IndexOf(_invalidFileNameChars, chars[i]) >= 0)
+                {
+                    chars[i] = '_';
+                }
+            }
+
+            return new string(chars);
+        }
+
+        public static string GetMimeType(string fileName)
+        {
+            return MimeTypes.MimeTypeMap.GetMimeType(Path.GetExtension(fileName));
+        }
+    }
+}
