@@ -127,7 +127,7 @@ namespace LanlaNia.BackupRestore
         }
 
         public string[] GetRecord() {
-            var record = new string[values.Count];
+            var record = new string[count];
             for (int i = 0; i < record.Length; i++) { 
                 record[i] = values[i].ToString();
             }

@@ -4,6 +4,15 @@ using System.Threading;
 
 namespace LanlaNia.BackupRestore
 {
+    public delegate void MessageDelegate(string message);
+    public delegate void ProgressDelegate(string message);
+    public delegate void TableProgressDelegate(int current, int total, string name);
+    public delegate void RecordProgressDelegate(int blockStart, int blockLength, int totalRecords);
+    /// <summary>
+    /// Returns true to stop processing at this error.
+    /// </summary>
+    public delegate bool ErrorDelegate(Progress.Stage stage, string context, Exception e);
+
     /// <summary>
     /// Defines a common set of properies to support the progress notification 
     /// and error processing.

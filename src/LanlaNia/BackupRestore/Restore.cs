@@ -208,7 +208,7 @@ namespace LanlaNia.BackupRestore
 							foreach (var bi in fileBuffer)
 								content.Add(bi.CreateContent());
 
-							var responses = api.Upsert(table, content, false, ProgressUtils.GetCancellationToken(progress));
+							var responses = api.Upsert(table, (HttpContent)content, false, ProgressUtils.GetCancellationToken(progress));
 							int row = 0;
 							foreach (var response in responses)
 							{

@@ -6,6 +6,48 @@ using Newtonsoft.Json.Converters;
 namespace LanlaNia.REST
 {
     /// <summary>
+    /// Data type of a table column; a name the client does not know reads as Unknown.
+    /// </summary>
+    [JsonConverter(typeof(SafeStringEnumConverter))]
+    public enum ColumnType
+    {
+        Unknown = 0,
+        Text,
+        Numeric,
+        Checkbox,
+        Date,
+        Time,
+        Timestamp,
+        Duration,
+        URL,
+        Attachment
+    }
+
+    /// <summary>
+    /// Kind of a table column; kinds the client does not list (formula, lookup, ...) read as
+    /// Unknown, so they are never taken for Updatable.
+    /// </summary>
+    [JsonConverter(typeof(SafeStringEnumConverter))]
+    public enum ColumnKind
+    {
+        Unknown = 0,
+        Updatable,
+        Key,
+        RecordOwner,
+        DateCreated,
+        CreatedBy,
+        DateModified,
+        LastModifiedBy
+    }
+
+    [Flags]
+    [JsonConverter(typeof(SafeStringEnumConverter))]
+    public enum DataOptions
+    {
+        None = 0
+    }
+
+    /// <summary>
     /// Table object contains a list of fields (columns) and identifiers
     /// It is applicable to results of API.Describe(database) and API.Describe(table) methods.
     /// </summary>
