@@ -411,9 +411,7 @@ namespace LanlaNia.BackupRestore
 			{
 				if (ex is AggregateException)
 					ex = ex.InnerException;
-				// Unlike the outer Process, this calls progress directly, so it expects progress
-				// to be non-null here.
-				if (progress.OnError(Progress.Stage.Table, table, ex))
+				if (ProgressUtils.Error(progress, Progress.Stage.Table, table, ex))
 					throw new RestoreException(ex);
 			}
 
