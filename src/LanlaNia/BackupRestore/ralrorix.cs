@@ -1,14 +1,11 @@
 using System;
 using System.Configuration;
+using static LanlaNia.BackupRestore.ConsoleProgress;
 
 namespace LanlaNia.BackupRestore
 {
     class ralrorix
     {
-
-        static bool Verbose;
-        static bool HasErrors;
-        static bool BreakOnFirstError;
 
         [STAThread]
         static int Main(string[] args)
@@ -69,67 +66,6 @@ namespace LanlaNia.BackupRestore
                 OnError(Progress.Stage.Application, null, ex);
             }
             return HasErrors ? 3 : 0;
-        }
-
-        static void OnProgress(string message)
-        {
-            if (Verbose)
-            {
-                Console.WriteLine(message);
-            }
-        }
-
-        static void OnTableProgress(int current, int total, string name)
-        {
-            if (Verbose)
-            {
-                Console.WriteLine("Table {0} of {1}: {2}", current + 1, total, name);
-            }
-        }
-
-        static void OnRecordProgress(int blockStart, int blockLength, int totalRecords)
-        {
-            if (Verbose)
-            {
-                Console.WriteLine("...from {0} to {1}", blockStart + 1, blockStart + blockLength);
-            }
-        }
-
-        static void OnMessage(string message)
-        {
-            // always output to console
-            Console.ForegroundColor = ConsoleColor.Yellow;
-            if (Console.IsOutputRedirected != Console.IsErrorRedirected)
-            {
-                Console.Error.WriteLine(message);
-            }
-            Console.WriteLine(message);
-            Console.ResetColor();
-        }
-
-        static bool OnError(Progress.Stage stage, string context, System.Exception e)
-        {
-            if (e is System.Net.Http.HttpRequestException && e.InnerException != null)
-            {
-                e = e.InnerException;
-            }
-
-            var message = "[" + DateTime.Now.ToString("G") + "] ERROR: ";
-            if (context != null)
-            {
-                message = message + "\"" + context + "\": ";
-            }
-            message += e.Message;
-            // always output to console
-            Console.ForegroundColor = ConsoleColor.Red;
-            if (Console.IsOutputRedirected != Console.IsErrorRedirected)
-            {
-                Console.Error.WriteLine(message);
-            }
-            Console.WriteLine(message);
-            Console.ResetColor();
-            HasErrors = true;
-            return BreakOnFirstError; // break if break on first error switch was set
         }
 
         static int PrintUsage()
