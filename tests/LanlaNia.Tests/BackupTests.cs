@@ -104,7 +104,7 @@ public class BackupTests
         var (code, _) = Programs.Run("talvofen", parent, [server.Url(42), "-user=0f8fad5bd9cb469fa16570867728950e",
             "-folder=b-{0:yyyy-MM-dd}", "-delimiter=;", "-quote='", "-linebreak=LF", "-encoding=utf-16", "-debug=SkipFiles"]);
         Assert.Equal(0, code);
-        var folder = Path.Combine(parent, "b-" + DateTime.Now.ToString("yyyy-MM-dd"));
+        var folder = Path.Combine(parent, "b-" + DateTime.UtcNow.ToString("yyyy-MM-dd"));
         var bytes = File.ReadAllBytes(Path.Combine(folder, "Customer.csv"));
         Assert.Equal([0xFF, 0xFE], bytes[..2]);
         var text = Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
