@@ -179,8 +179,7 @@ class Store
                 case "describe.json":
                     return new { name = db.Name, tables = db.Tables.Select(t => t.Describe) };
                 case "filehash.json":
-                    return db.Tables.SelectMany(t => t.Records).SelectMany(r => r.Values.Values)
-                        .OfType<Attachment>().Any(a => a.Hash == query["hash"]);
+                    return StoredFiles(db.Tables).Any(a => a.Hash == query["hash"]);
             }
         }
         var table = path.Length >= 2 ? db.Tables.FirstOrDefault(t =>
@@ -352,12 +351,15 @@ class Store
                 return new Attachment { Name = (string)seed["name"], Revision = 1, Bytes = Encoding.UTF8.GetBytes((string)seed["text"]), Modified = now };
             case "Attachment" when text != null && text.StartsWith("cid:") && parts.TryGetValue(text.Substring(4), out var part):
                 var bytes = part.Hash == null ? part.Bytes
-                    : tables.SelectMany(t => t.Records).SelectMany(r => r.Values.Values).OfType<Attachment>()
-                        .FirstOrDefault(a => a.Hash == part.Hash)?.Bytes ?? throw new Refused(400, column.Name, "No stored file has hash " + part.Hash);
+                    : StoredFiles(tables).FirstOrDefault(a => a.Hash == part.Hash)?.Bytes
+                      ?? throw new Refused(400, column.Name, "No stored file has hash " + part.Hash);
                 return new Attachment { Name = part.Name, Revision = (previous?.Revision ?? 0) + 1, Bytes = bytes, Modified = now };
         }
         throw new Refused(400, column.Name, "\"" + (text ?? value.ToJsonString()) + "\" is not a valid " + column.Type + " value");
     }
+
+    static IEnumerable<Attachment> StoredFiles(List<Table> tables) =>
+        tables.SelectMany(t => t.Records).SelectMany(r => r.Values.Values).OfType<Attachment>();
 
     /// <summary>
     /// The file hash that the restore program asks for: SHA-256 of the content laid out as a
