@@ -122,7 +122,10 @@ class Store
                         Modified = DateTimeOffset.Parse((string)seed["modified"], CultureInfo.InvariantCulture)
                     };
                     foreach (var (name, value) in seed["values"].AsObject())
-                        record.Values[table.Find(name).Name] = Convert(null, table.Find(name), value, null, record.Modified);
+                    {
+                        var column = table.Find(name);
+                        record.Values[column.Name] = Convert(null, column, value, null, record.Modified);
+                    }
                     table.Records.Add(record);
                     table.NextId = Math.Max(table.NextId, record.Id + 1);
                 }
@@ -205,8 +208,11 @@ class Store
                 {
                     var row = new Dictionary<string, object> { ["@row.id"] = r.Id };
                     foreach (var (name, column) in columns)
+                    {
+                        var value = r.Values.GetValueOrDefault(column.Name);
                         row[name] = column.Kind == "DateCreated" ? r.Created : column.Kind == "DateModified" ? r.Modified
-                            : r.Values.GetValueOrDefault(column.Name) is Attachment a ? a.ToString() : r.Values.GetValueOrDefault(column.Name);
+                            : value is Attachment a ? a.ToString() : value;
+                    }
                     return row;
                 }).ToList();
 
