@@ -48,9 +48,13 @@ public class BackupTests
         using (var first = new StandIn()) Assert.Equal(0, Backup(first, folder).Code);
 
         // The server now lacks customer C2; then C1 is changed, C4 added and order 1002's invoice replaced.
+        // Customer's Name and Order's Invoice column have no alias there, so they are asked for by name.
         var data = JsonNode.Parse(File.ReadAllText(StandIn.Sample));
-        var records = data["databases"]["42"]["tables"][0]["records"].AsArray();
+        var tables = data["databases"]["42"]["tables"];
+        var records = tables[0]["records"].AsArray();
         records.Remove(records.Single(r => (string)r["values"]["Code"] == "C2"));
+        tables[0]["columns"][1].AsObject().Remove("alias");
+        tables[1]["columns"][4].AsObject().Remove("alias");
         var dataFile = Path.Combine(folder, "..", Path.GetFileName(folder) + ".json");
         File.WriteAllText(dataFile, data.ToJsonString());
         using var server = new StandIn(dataFile);
@@ -79,6 +83,11 @@ public class BackupTests
         Assert.Equal(["r1c110-ada logo-R1.txt", "r1c205-invoice 1001-R1.txt", "r2c205-invoice 1002-R2.txt"],
             Directory.GetFiles(files).Select(Path.GetFileName).Order());
         Assert.Equal("Invoice 1002, corrected\n", File.ReadAllText(Path.Combine(files, "r2c205-invoice 1002-R2.txt")));
+
+        // A replace that fails before it moves anything leaves the data file as it was.
+        var customersFile = Path.Combine(folder, "Customer.csv");
+        Assert.Throws<FileNotFoundException>(() => Utilities.ReplaceDataFile(Path.Combine(folder, "missing.csv"), customersFile));
+        Assert.Equal(customers, File.ReadAllText(customersFile));
     }
 
     [Fact]

@@ -47,10 +47,12 @@ public class CsvTests
     [Fact]
     public void EachRecordHasItsOwnWidth()
     {
-        // A short row after a wider one has no stale value; a trailing delimiter adds an empty field.
+        // A short row after a wider one has no stale value; a trailing delimiter adds an empty field,
+        // at the end of the file too.
         var records = ReadAll("a\tb\tc\n1\t2\t3\nx\ty\nlast\t\n");
         Assert.Equal(["x", "y"], records[2]);
         Assert.Equal(["last", ""], records[3]);
+        Assert.Equal(["end", ""], ReadAll("end\t")[0]);
     }
 
     [Fact]

@@ -450,7 +450,7 @@ public static class Backup
 					for( int col = 0; col < schema.Length; col++ )
 					{
 						REST.Table.Column column = schema[ col ];
-						object value = record[ column.Alias ];
+						object value = record[ columns[ col ] ];
 
 						if( column.Type == REST.ColumnType.Attachment )
 						{
@@ -479,7 +479,7 @@ public static class Backup
 									{
 										// Download attachment
 										ProgressUtils.Progress( progress, "Loading {0}", fileName );
-										var response = apiClient.Attachment( table, column.Alias, id, ProgressUtils.GetCancellationToken( progress ) );
+										var response = apiClient.Attachment( table, columns[ col ], id, ProgressUtils.GetCancellationToken( progress ) );
 
 										// Now add this file for deletion
 										AddAttachmentsToDelete( filesToRemove, filesDir, id, column.Id );

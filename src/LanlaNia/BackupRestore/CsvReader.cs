@@ -207,7 +207,7 @@ namespace LanlaNia.BackupRestore
                     delimiter = ch;
                     // Special case: a line with a trailing
                     // delimiter has an additional empty field
-                    if (IsEOL(ch = ReadChar())) {
+                    if (IsEOL(ch = ReadChar()) || IsEOF(ch)) {
                         AddField();
                     }
                 }

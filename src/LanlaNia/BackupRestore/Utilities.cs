@@ -47,8 +47,8 @@ namespace LanlaNia.BackupRestore
 
         /// <summary>
         /// tempPath must exist. The old file is moved aside to an empty GUID-named .csv in the same
-        /// folder, and that copy is then deleted. On IOException the old content is moved back and
-        /// the error is rethrown.
+        /// folder, and that copy is then deleted. On IOException the old content is moved back if
+        /// the data file was moved away, and the error is rethrown.
         /// </summary>
         public static void ReplaceDataFile(string tempPath, string dataPath)
         {
@@ -68,8 +68,12 @@ namespace LanlaNia.BackupRestore
                 }
                 catch (IOException)
                 {
-                    // Restore original state
-                    File.Replace(trashPath, dataPath, null);
+                    // Restore original state: a data file that was moved away comes back from the
+                    // trash file; one still in place was not touched, so only the trash file goes.
+                    if (File.Exists(dataPath))
+                        DeleteFiles(trashPath);
+                    else
+                        File.Move(trashPath, dataPath);
                     throw;
                 }
             }
