@@ -49,9 +49,9 @@ namespace LanlaNia.BackupRestore
 				File = text;
 
 			text = appSettings["uploadBatchSize"];
-			// NumberStyles.None rejects signs, spaces and separators; non-positive or invalid
-			// values keep the previous size.
-			if (Int32.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out int n) && n > 0)
+			// NumberStyles.None rejects signs, spaces and separators; non-positive, invalid or
+			// too large values (the size in bytes must fit an int) keep the previous size.
+			if (Int32.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out int n) && n > 0 && n <= Int32.MaxValue / 1024)
 				UploadBatchSize = n * 1024;
 		}
 
@@ -71,10 +71,9 @@ namespace LanlaNia.BackupRestore
 					break;
 
 				case "t":
-					if (!Int32.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out int n) || n <= 0)
+					// The size in bytes must fit an int, so values above 2097151 are refused.
+					if (!Int32.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out int n) || n <= 0 || n > Int32.MaxValue / 1024)
 						throw new SettingsErrorException("-uploadBatchSize: expected positive integer");
-					// Multiplying by 1024 overflows int for values above 2097151; with no checked
-					// context the result wraps.
 					UploadBatchSize = n * 1024;
 					break;
 

@@ -153,8 +153,10 @@ namespace LanlaNia.REST
 
             var method = EncodeUriPath(table) + "/" + EncodeUriPath(column) + "/attachment?id=" + id;
             // The response is returned undisposed so the caller can stream the body; the caller
-            // owns and must dispose it. A non-success status throws HttpRequestException.
+            // owns and must dispose it. A non-success status disposes it and throws HttpRequestException.
             var response = client.GetAsync(method, token).Result;
+            if (!response.IsSuccessStatusCode)
+                response.Dispose();
             return response.EnsureSuccessStatusCode();
         }
         /// <summary>
