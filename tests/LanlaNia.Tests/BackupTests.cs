@@ -17,7 +17,7 @@ public class BackupTests
     static string[] Lines(string file) => File.ReadAllText(file).Split("\r\n");
 
     [Fact]
-    public void B1_FullBackupWritesMapTablesAndFiles()
+    public void FullBackupWritesMapTablesAndFiles()
     {
         using var server = new StandIn();
         var folder = Programs.TempFolder();
@@ -42,7 +42,7 @@ public class BackupTests
     }
 
     [Fact]
-    public void B2_NextRunKeepsIntactRecordsDropsDeletedOnesAndOldRevisions()
+    public void NextRunKeepsIntactRecordsDropsDeletedOnesAndOldRevisions()
     {
         var folder = Programs.TempFolder();
         using (var first = new StandIn()) Assert.Equal(0, Backup(first, folder).Code);
@@ -91,7 +91,7 @@ public class BackupTests
     }
 
     [Fact]
-    public void B3_TableAndExcludeChooseTablesAndAnUnknownTableIsReported()
+    public void TableAndExcludeChooseTablesAndAnUnknownTableIsReported()
     {
         using var server = new StandIn();
         var folder = Programs.TempFolder();
@@ -106,7 +106,7 @@ public class BackupTests
     }
 
     [Fact]
-    public void B4_CsvOptionsDatedFolderTokenSkipFilesAndBreak()
+    public void CsvOptionsDatedFolderTokenSkipFilesAndBreak()
     {
         using var server = new StandIn();
         var parent = Programs.TempFolder();
@@ -129,7 +129,7 @@ public class BackupTests
     }
 
     [Fact]
-    public void B4_SettingsFromTheConfigFile()
+    public void SettingsFromTheConfigFile()
     {
         using var server = new StandIn();
         var program = Programs.TempFolder();
@@ -151,7 +151,7 @@ public class BackupTests
     }
 
     [Fact]
-    public void B5_FolderOfAnotherDatabaseOrInUseIsRefused()
+    public void FolderOfAnotherDatabaseOrInUseIsRefused()
     {
         using var server = new StandIn();
         var folder = Programs.TempFolder();
@@ -171,7 +171,7 @@ public class BackupTests
     }
 
     [Fact]
-    public void B6_OldSchemaFilesAreConvertedAndTheirDataKept()
+    public void OldSchemaFilesAreConvertedAndTheirDataKept()
     {
         using var server = new StandIn();
         var folder = Programs.TempFolder();

@@ -31,7 +31,7 @@ public class RestoreTests
             ? Regex.Replace(f, @"r\d+c\d+-(.*)-R\d+", "$1") + ":" + File.ReadAllText(Path.Combine(folder, f)) : f)));
 
     [Fact]
-    public void R1_RestoredBackupMatchesItsSourceAndARepeatReusesFilesAndRows()
+    public void RestoredBackupMatchesItsSourceAndARepeatReusesFilesAndRows()
     {
         using var server = new StandIn();
         var source = BackUp(server, 42);
@@ -49,7 +49,7 @@ public class RestoreTests
     }
 
     [Fact]
-    public void R2_BadRowsGoToTheErrorsFileWithTheirReasonAndTheOthersLoad()
+    public void BadRowsGoToTheErrorsFileWithTheirReasonAndTheOthersLoad()
     {
         using var server = new StandIn();
         var folder = Programs.TempFolder();
@@ -75,7 +75,7 @@ public class RestoreTests
     }
 
     [Fact]
-    public void R3_TableExcludeAndManageDataChecks()
+    public void TableExcludeAndManageDataChecks()
     {
         using var server = new StandIn();
         var source = BackUp(server, 42);
@@ -97,7 +97,7 @@ public class RestoreTests
     }
 
     [Fact]
-    public void R3_StarMapWithOverrideAndRemovalUploadedInSeveralBatches()
+    public void StarMapWithOverrideAndRemovalUploadedInSeveralBatches()
     {
         using var server = new StandIn();
         var folder = Programs.TempFolder();
