@@ -426,12 +426,12 @@ public static class Backup
 		string[] columns = schema.Select( column => column.Alias ?? column.Name ).ToArray();
 
 		object[] values = new object[ schema.Length + 1 ];
-		for( int i = 0; i < ids.Length; i += 500 )
+		for( int i = 0; i < ids.Length; i += REST.API.MaxBatchSize )
 		{
 			try
 			{
 				// count records
-				int batchSize = Math.Min( ids.Length - i, 500 );
+				int batchSize = Math.Min( ids.Length - i, REST.API.MaxBatchSize );
 
 				// Notify global progress
 				if( progress != null )

@@ -363,7 +363,7 @@ namespace LanlaNia.BackupRestore
 										// 500 records or this row would push it past the byte
 										// limit, so a batch never exceeds either bound. Rows that
 										// alone exceed the limit were already rejected above.
-										if (batchRecords >= 500 || (batchSize + requestSize) > maxRequestSize)
+										if (batchRecords >= API.MaxBatchSize || (batchSize + requestSize) > maxRequestSize)
 										{
 											ProgressUtils.RecordProgress(progress, totalRecords, batchRecords, 0);
 											rowErrorsDetected |= UpsertPendingRecords(uploadBuffer, fileBuffer, csvBuffer, errors);
