@@ -281,8 +281,7 @@ public static class Backup
 					writer.WriteRecord( schema.Select( column => column.Name ) );
 
 					ProgressUtils.Progress( progress, "{0} new and updated records", ids.Count );
-					int[] ids2 = ids.Keys.ToArray();
-					ProcessBatches( apiClient, writer, fileDir, table, schema, ids2, filesToRemove, debugFlags, progress );
+					ProcessBatches( apiClient, writer, fileDir, table, schema, ids.Keys.ToArray(), filesToRemove, debugFlags, progress );
 
 					if( notmodified > 0 )
 					{

@@ -188,7 +188,6 @@ namespace LanlaNia.BackupRestore
 		public static bool ProcessTable(API api, string dataFile, string table, IEnumerable<Mapping.Column> columnMap,
 			CsvSettings csvSettings, int uploadBatchSize, Progress progress = null)
 		{
-			var maxRequestSize = uploadBatchSize;
 			var rowErrorsDetected = false;
 			var dataPath = Path.GetDirectoryName(dataFile);
 			var logFilename = Path.ChangeExtension(dataFile, ".errors.csv");
@@ -352,9 +351,9 @@ namespace LanlaNia.BackupRestore
 									var requestSize = record.Length + fileSize;
 									// An oversized row can never fit in any batch, so it goes to
 									// the error file instead of being sent alone.
-									if (requestSize > maxRequestSize)
+									if (requestSize > uploadBatchSize)
 									{
-										errorMessage = String.Format("Row size {0} exceeds maximum of {1} bytes", requestSize, maxRequestSize);
+										errorMessage = String.Format("Row size {0} exceeds maximum of {1} bytes", requestSize, uploadBatchSize);
 										rowErrorsDetected |= ReportBadRow(errors, row, csvData, new InvalidDataException(errorMessage), progress);
 									}
 									else
@@ -363,7 +362,7 @@ namespace LanlaNia.BackupRestore
 										// 500 records or this row would push it past the byte
 										// limit, so a batch never exceeds either bound. Rows that
 										// alone exceed the limit were already rejected above.
-										if (batchRecords >= API.MaxBatchSize || (batchSize + requestSize) > maxRequestSize)
+										if (batchRecords >= API.MaxBatchSize || (batchSize + requestSize) > uploadBatchSize)
 										{
 											ProgressUtils.RecordProgress(progress, totalRecords, batchRecords, 0);
 											rowErrorsDetected |= UpsertPendingRecords(uploadBuffer, fileBuffer, csvBuffer, errors);

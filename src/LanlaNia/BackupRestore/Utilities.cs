@@ -55,8 +55,7 @@ namespace LanlaNia.BackupRestore
             if (File.Exists(dataPath))
             {
                 var dir = Path.GetDirectoryName(dataPath);
-                var trash = Guid.NewGuid();
-                var trashPath = Path.Combine(dir, trash.ToString("N") + ".csv");
+                var trashPath = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".csv");
                 try
                 {
                     using (File.OpenWrite(trashPath))
