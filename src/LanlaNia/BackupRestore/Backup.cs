@@ -30,7 +30,7 @@ public static class Backup
 			// Build backup filenames
 			string backupFile = Path.Combine( settings.Folder, settings.GetDBId() + ".talvofen" );
 
-			// Create contributor
+			// Create client
 			using( REST.API client = settings.CreateClient() )
 			{
 				// Step 1: connect to the database
@@ -97,7 +97,7 @@ public static class Backup
 	/// <remarks>
 	/// Note: this method does not update the mapping file.
 	/// </remarks>
-	/// <param name="apiClient">The <see cref="LanlaNia.REST.API"/> contributor to use.</param>
+	/// <param name="apiClient">The <see cref="LanlaNia.REST.API"/> client to use.</param>
 	/// <param name="basePath">Path to copy data files to.</param>
 	/// <param name="tables">List of <see cref="Mapping.Table"/>.</param>
 	/// <param name="csvSettings">The CSV format settings.</param>
@@ -152,7 +152,7 @@ public static class Backup
 	/// <summary>
 	/// Backup the specified <paramref name="table"/>.
 	/// </summary>
-	/// <param name="apiClient">The <see cref="LanlaNia.REST.API"/> contributor to use.</param>
+	/// <param name="apiClient">The <see cref="LanlaNia.REST.API"/> client to use.</param>
 	/// <param name="basePath">Path to copy data files to.</param>
 	/// <param name="table">The <see cref="Mapping.Table"/> to update.</param>
 	/// <param name="csvSettings">The CSV format settings.</param>
@@ -224,7 +224,7 @@ public static class Backup
 	/// <summary>
 	/// Backup a table's data.
 	/// </summary>
-	/// <param name="apiClient">The <see cref="LanlaNia.REST.API"/> contributor to use.</param>
+	/// <param name="apiClient">The <see cref="LanlaNia.REST.API"/> client to use.</param>
 	/// <param name="table">Table name or alias.</param>
 	/// <param name="schema">The table schema, retrieved by <see cref="LanlaNia.REST.API.Describe"/>. Relationship and formula columns are ignored.</param>
 	/// <param name="dataFile">Path name (relative or full) of the data file.</param>
@@ -681,16 +681,16 @@ public static class Backup
 		if( table.Columns != null && schema.Length == table.Columns.Length )
 		{
 			// Verify column schema
-			var schema1 = new REST.Table.Column[ schema.Length ];
+			var orderedSchema = new REST.Table.Column[ schema.Length ];
 			for( int i = 0; i < table.Columns.Length; i++ )
 			{
 				int index = Array.FindIndex( schema, column => ( string.Equals( column.Name, table.Columns[ i ].Database, StringComparison.OrdinalIgnoreCase ) ) );
 				if( index < 0 || schema[ index ].Type != table.Columns[ i ].Type )
 					return false;
-				schema1[ i ] = schema[ index ];
+				orderedSchema[ i ] = schema[ index ];
 			}
 
-			Array.Copy( schema1, schema, schema.Length );
+			Array.Copy( orderedSchema, schema, schema.Length );
 
 			return true;
 		}

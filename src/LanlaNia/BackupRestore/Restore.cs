@@ -61,14 +61,14 @@ namespace LanlaNia.BackupRestore
 				// name stops the run.
 				if (settings.Tables != null && settings.Tables.Any())
 				{
-					var skippedTablemaps = new List<Mapping.Table>();
+					var selectedTablemaps = new List<Mapping.Table>();
 					foreach (var tableName in settings.Tables)
 					{
 						var tablemap = maps.FirstOrDefault(t => string.Equals(tableName, t.Database, StringComparison.OrdinalIgnoreCase))
 						               ?? throw new SettingsErrorException("\"" + tableName + "\" not found in the map");
-						skippedTablemaps.Add(tablemap);
+						selectedTablemaps.Add(tablemap);
 					}
-					maps = skippedTablemaps;
+					maps = selectedTablemaps;
 				}
 				if (settings.ExcludeTables != null && settings.ExcludeTables.Any())
 				{
@@ -564,29 +564,29 @@ namespace LanlaNia.BackupRestore
 			string[] csvColumns, Table schema)
 		{
 			// A leading "id" or "@row.id" column is skipped when matching the mapping
-			var hasRevIdColumn = csvColumns.Length != 0 && (csvColumns[0] == "id" || csvColumns[0] == "@row.id");
+			var hasIdColumn = csvColumns.Length != 0 && (csvColumns[0] == "id" || csvColumns[0] == "@row.id");
 			var index = new Mapping.Column[csvColumns.Length];
 
 			foreach (var colDef in columnMap)
 			{
 				// When the file starts with an id column, the search starts at 1 so a mapping
 				// named "id" cannot bind to it.
-				int c = Array.IndexOf(csvColumns, colDef.File, hasRevIdColumn ? 1 : 0);
+				int c = Array.IndexOf(csvColumns, colDef.File, hasIdColumn ? 1 : 0);
 				if (c < 0)
 					throw new ArgumentException("Column \"" + colDef.File + "\" is not found in the file");
 				index[c] = colDef;
 
-				var type = schema.Columns.FirstOrDefault(sc =>
+				var schemaColumn = schema.Columns.FirstOrDefault(sc =>
 					String.Equals(sc.Name, colDef.Database, StringComparison.OrdinalIgnoreCase));
 
-				if (type == null)
+				if (schemaColumn == null)
 					throw new ArgumentException("Column \"" + colDef.Database + "\" is not found in the database");
 
-				if (type.ReadOnly)
+				if (schemaColumn.ReadOnly)
 				{
 					// With an id column, read only creation and modification columns are ignored rather than rejected
-					if (!hasRevIdColumn || (type.Kind != ColumnKind.DateCreated && type.Kind != ColumnKind.CreatedBy &&
-					                        type.Kind != ColumnKind.DateModified && type.Kind != ColumnKind.LastModifiedBy))
+					if (!hasIdColumn || (schemaColumn.Kind != ColumnKind.DateCreated && schemaColumn.Kind != ColumnKind.CreatedBy &&
+					                     schemaColumn.Kind != ColumnKind.DateModified && schemaColumn.Kind != ColumnKind.LastModifiedBy))
 						throw new ArgumentException("Column \"" + colDef.Database + "\" is not updateable");
 
 					// Ignored read-only columns stay unmapped and their data is dropped.
@@ -595,7 +595,7 @@ namespace LanlaNia.BackupRestore
 
 				// The schema type overrides whatever type the mapping carried, including Unknown
 				// from star expansion.
-				colDef.Type = type.Type;
+				colDef.Type = schemaColumn.Type;
 			}
 
 			return index;
@@ -664,41 +664,41 @@ namespace LanlaNia.BackupRestore
 					hash = sha256.ComputeHash(content);
 
 				// Content length group
-				int version;
+				int lengthGroup;
 				// The thresholds must match how the server builds the same hash, or HasFile
 				// lookups will miss.
 				if (length <= 7168) // Quarter 1 of group 0
-					version = 0;
+					lengthGroup = 0;
 				else if (length <= 15360) // Quarter 2 of group 0
-					version = 1;
+					lengthGroup = 1;
 				else if (length <= 23552) // Quarter 3 of group 0
-					version = 2;
+					lengthGroup = 2;
 				else if (length <= 32768) // Quarter 4 of group 0
-					version = 3;
+					lengthGroup = 3;
 				else if (length <= 43008) // Quarter 1 of group 1
-					version = 4;
+					lengthGroup = 4;
 				else if (length <= 58368) // Quarter 2 of group 1
-					version = 5;
+					lengthGroup = 5;
 				else if (length <= 78848) // Quarter 3 of group 1
-					version = 6;
+					lengthGroup = 6;
 				else if (length <= 98304) // Quarter 4 of group 1
-					version = 7;
+					lengthGroup = 7;
 				else if (length <= 113664) // Quarter 1 of group 2
-					version = 8;
+					lengthGroup = 8;
 				else if (length <= 147456) // Quarter 2 of group 2
-					version = 9;
+					lengthGroup = 9;
 				else if (length <= 205824) // Quarter 3 of group 2
-					version = 10;
+					lengthGroup = 10;
 				else if (length <= 303104) // Quarter 4 of group 2
-					version = 11;
+					lengthGroup = 11;
 				else if (length <= 444416) // Quarter 1 of group 3
-					version = 12;
+					lengthGroup = 12;
 				else if (length <= 782336) // Quarter 2 of group 3
-					version = 13;
+					lengthGroup = 13;
 				else if (length <= 1740800) // Quarter 3 of group 3
-					version = 14;
+					lengthGroup = 14;
 				else // Quarter 4 of group 3
-					version = 15;
+					lengthGroup = 15;
 
 				// Guid's byte constructor reads the first three groups little-endian, so these
 				// bytes are swapped to keep the hash order in the text form.
@@ -708,7 +708,7 @@ namespace LanlaNia.BackupRestore
 						(byte) ((hash[6] & 0x0F) | 0x40), // Version
 						(byte) ((hash[8] & 0x3F) | 0x80), // Variant
 						hash[9],
-						(byte) ((hash[10] & 0x0F) | (version << 4)), // Length group
+						(byte) ((hash[10] & 0x0F) | (lengthGroup << 4)), // Length group
 						hash[11], hash[12], hash[13], hash[14], hash[15]
 					});
 

@@ -10,10 +10,10 @@ namespace LanlaNia.BackupRestore
     {
         public static string GetBanner(Type type)
         {
-            var attributes = type.GetTypeInfo().Assembly;
-            return attributes.GetCustomAttribute<AssemblyTitleAttribute>().Title + " v" +
-                   attributes.GetName().Version.ToString(3) + " | " +
-                   attributes.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
+            var assembly = type.GetTypeInfo().Assembly;
+            return assembly.GetCustomAttribute<AssemblyTitleAttribute>().Title + " v" +
+                   assembly.GetName().Version.ToString(3) + " | " +
+                   assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright;
         }
 
         private readonly static char[] _invalidFileNameChars = Path.GetInvalidFileNameChars();
